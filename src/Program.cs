@@ -17,7 +17,7 @@ namespace BimQualitySetup
         private static int Main(string[] args)
         {
             // Lower-cased so switches match in any case; repeated switches collapse into one.
-            var opt = new System.Collections.Generic.HashSet<string>(
+            var opt = new HashSet<string>(
                 args.Select(a => a.ToLowerInvariant()));
 
             Config cfg;
