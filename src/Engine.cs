@@ -9,6 +9,7 @@ internal static class Engine
     static string Env(string variable) => Environment.GetEnvironmentVariable(variable);
     static string Addins(string variable, string v) => Path.Combine(Env(variable), "Autodesk", "Revit", "Addins", v);
     static string RevitExe(string v) => Path.Combine(Env("ProgramFiles"), "Autodesk", "Revit " + v, "Revit.exe");
+    static string ProgramDir(Config cfg) => Path.Combine(Env("LOCALAPPDATA"), cfg.Product);
     static List<string> Files(Config cfg, string variable) => cfg.Versions.Select(v => Addins(variable, v))
         .Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, cfg.Product + ".*")).ToList();
 
@@ -60,14 +61,14 @@ internal static class Engine
             foreach (var name in setup.GetManifestResourceNames().Where(n => n != "setup.xml"))
                 using (var f = File.Create(Path.Combine(dir, name))) setup.GetManifestResourceStream(name).CopyTo(f);
         }
-        File.Copy(setup.Location, Path.Combine(Directory.CreateDirectory(Path.Combine(Env("LOCALAPPDATA"), cfg.Product)).FullName, "Setup.exe"), true);
+        File.Copy(setup.Location, Path.Combine(Directory.CreateDirectory(ProgramDir(cfg)).FullName, "Setup.exe"), true);
     }
 
     public static void Uninstall(Config cfg) => Files(cfg, "APPDATA").ForEach(File.Delete);
 
     public static void ScheduleProgramDirDelete(Config cfg)
     {
-        var dir = Path.Combine(Env("LOCALAPPDATA"), cfg.Product);
+        var dir = ProgramDir(cfg);
         try { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         catch { Process.Start("cmd.exe", $"/c timeout 5 & rd /s /q \"{dir}\""); }
     }
